@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using BigFlyShark;
+using VellaRenShark;
 
 namespace FlightTools_V2
 {

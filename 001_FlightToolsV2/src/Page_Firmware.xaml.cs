@@ -13,7 +13,7 @@ using System.Windows.Resources;
 using System.Diagnostics;
 using System.Xml;
 
-using BigFlyShark;
+using VellaRenShark;
 
 namespace FlightTools_V2
 {

@@ -16,6 +16,7 @@ using System.Windows;
 using System.ComponentModel;
 using System.Windows.Shapes;
 using MiroTec;
+using VellaRenShark;
 
 namespace MiroTec.mPage
 {
@@ -126,7 +127,7 @@ namespace MiroTec.mPage
                 NavData[i].Lat = (int)(WayPoints[index].Position.Lat * 10000000);
                 NavData[i].Lng = (int)(WayPoints[index].Position.Lng * 10000000);
                 NavData[i].HoveTime = (byte)((CustomMarkerRed)WayPoints[index].Shape).Hovertime;
-                byte[] dataptr = WpfMiscFunction.WpfMiscFunction1.StructsToByte(NavData[i], NavData[i].GetType());
+                byte[] dataptr = FlightTools_V2.ParameterLogic.StrutsToBytes(NavData[i], NavData[i].GetType());
                 Array.Copy(dataptr, 0, buf, NavDatalen * i + 4, NavDatalen);
                 index++;
             }
@@ -248,7 +249,7 @@ namespace MiroTec.mPage
                     // layout, refreshes the display and drives any command that is still pending.
                     if (ComLastCmd == 1)
                     {
-                        SGlobalVariable.FlyStateData = (SGlobalVariable.tFlyStateData)WpfMiscFunction.WpfMiscFunction1.BytesToStruts(Rec, SGlobalVariable.FlyStateData.GetType());
+                        SGlobalVariable.FlyStateData = (SGlobalVariable.tFlyStateData)FlightTools_V2.ParameterLogic.BytesToStruts(Rec, 0, SGlobalVariable.FlyStateData.GetType());
                         ShowFlyData((SGlobalVariable.tFlyStateData)SGlobalVariable.FlyStateData);
                         Task_NavCommand();
                     }

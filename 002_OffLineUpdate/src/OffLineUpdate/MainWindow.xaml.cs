@@ -13,7 +13,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.ComponentModel;
 
-using RendaRo;
+using VellaRenShark;
 using OffLineUpdate.Properties;
 
 namespace OffLineUpdate
@@ -111,7 +111,7 @@ namespace OffLineUpdate
             }
         }
         // 解密
-        public byte[] DecryptFile(byte[] inputByteArray, string keyStr)
+        public static byte[] DecryptFile(byte[] inputByteArray, string keyStr)
         {
             byte[] rDATA;
             DESCryptoServiceProvider desServer = new DESCryptoServiceProvider();

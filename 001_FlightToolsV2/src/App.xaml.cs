@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FlightTools_V2
+{
+    public partial class App : Application
+    {
+    }
+}
