@@ -93,10 +93,13 @@ namespace GMap.NET.WindowsPresentation
             set { zoom = value; Refresh(); }
         }
 
+        /// <summary>Width of the whole world map at the current zoom, in pixels.</summary>
+        private double WorldSize { get { return 256 * Math.Pow(2, zoom); } }
+
         /// <summary>Pixel of a place on the whole world map at the current zoom.</summary>
         private Point ToWorld(PointLatLng p)
         {
-            double size = 256 * Math.Pow(2, zoom);
+            double size = WorldSize;
             double sin = Math.Sin(p.Lat * Math.PI / 180);
             return new Point((p.Lng + 180) / 360 * size, (0.5 - Math.Log((1 + sin) / (1 - sin)) / (4 * Math.PI)) * size);
         }
@@ -109,7 +112,7 @@ namespace GMap.NET.WindowsPresentation
 
         public PointLatLng FromLocalToLatLng(int x, int y)
         {
-            double size = 256 * Math.Pow(2, zoom);
+            double size = WorldSize;
             Point c = ToWorld(position);
             double wx = (c.X + x - ActualWidth / 2) / size, wy = (c.Y + y - ActualHeight / 2) / size;
             return new PointLatLng(90 - 360 * Math.Atan(Math.Exp((wy - 0.5) * 2 * Math.PI)) / Math.PI, wx * 360 - 180);
@@ -186,13 +189,14 @@ namespace GMap.NET.WindowsPresentation
             Path path = Shape as Path;
             if (Map == null || path == null || Points.Count == 0) return;
             position = Points[0];
-            PathFigure figure = new PathFigure();
+            PointCollection local = new PointCollection();
             foreach (PointLatLng p in Points)
             {
-                GPoint local = Map.FromLatLngToLocal(p);
-                figure.Segments.Add(new LineSegment(new Point(local.X, local.Y), true));
+                GPoint g = Map.FromLatLngToLocal(p);
+                local.Add(new Point(g.X, g.Y));
             }
-            figure.StartPoint = ((LineSegment)figure.Segments[0]).Point;
+            PathFigure figure = new PathFigure { StartPoint = local[0] };
+            figure.Segments.Add(new PolyLineSegment(local, true));
             path.Data = new PathGeometry(new PathFigure[] { figure });
         }
     }
