@@ -45,10 +45,8 @@ namespace FlightTools_V2
         {
 
 
-            // Only the total length is checked, not index + size, so a buffer shorter than index +
-            // size throws in Marshal.Copy.
             int size = Marshal.SizeOf(type);
-            if (size > bytes.Length)
+            if (index + size > bytes.Length)
             {
                 return null;
             }                

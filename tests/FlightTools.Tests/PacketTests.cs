@@ -42,6 +42,8 @@ namespace FlightTools.Tests
         public void BytesToStrutsRefusesAShortBuffer()
         {
             Assert.Null(ParameterLogic.BytesToStruts(new byte[3], 0, typeof(SGlobalVariable.tRecordData)));
+            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(SGlobalVariable.tSimpleFcParameter));
+            Assert.Null(ParameterLogic.BytesToStruts(new byte[size + 1], 2, typeof(SGlobalVariable.tSimpleFcParameter)));
         }
 
         [Fact]
