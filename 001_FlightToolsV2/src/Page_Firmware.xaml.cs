@@ -98,28 +98,29 @@ namespace FlightTools_V2
             {
                 WebRequest wr = WebRequest.Create(Fw_Web_Path);
                 wr.Timeout = 5000;
-                HttpWebResponse rp = (HttpWebResponse)wr.GetResponse();
+                using HttpWebResponse rp = (HttpWebResponse)wr.GetResponse();
                 Stream stream = rp.GetResponseStream();
                 int len;
 
-                byte[] buffer = new byte[rp.ContentLength];
+                MemoryStream buffer = new MemoryStream();
                 byte[] data = new byte[2048]; //2k
                 int k = 0;
                 double p;
                 while ((len = stream.Read(data, 0, data.Length)) > 0)
                 {
-                    Array.Copy(data, 0, buffer, k, len);
+                    buffer.Write(data, 0, len);
                     k += len;
-                    p = ((double)k / (double)buffer.Length) * 100.0;
+                    p = ((double)k / (double)Math.Max(k, rp.ContentLength)) * 100.0;
                     p = p / 10;
                     bw_UpdateFirmware.ReportProgress((int)p);
                 }
                 stream.Close();
-                File.WriteAllBytes(PatchBinPath, buffer);
+                File.WriteAllBytes(PatchBinPath, buffer.ToArray());
             }
             catch (Exception error)
             {
                 MessageBox.Show(error.ToString());
+                return;
             }
 
             Firmware.BinFilePatch = PatchBinPath;
@@ -201,7 +202,7 @@ namespace FlightTools_V2
             {
                 WebRequest wr = WebRequest.Create(Host);
                 wr.Timeout = 5000;
-                HttpWebResponse rp = (HttpWebResponse)wr.GetResponse();
+                using HttpWebResponse rp = (HttpWebResponse)wr.GetResponse();
                 Stream stream = rp.GetResponseStream();
                 StreamReader sr = new StreamReader(stream, Encoding.Default);
                 txt = sr.ReadToEnd();

@@ -131,16 +131,17 @@ namespace FlightTools_V2
 
 
         /// <summary>
-        /// Copies the UI into par. Any exception ends the copy early, so the fields before the
-        /// failing step are already updated and the fields after it keep their old values.
+        /// Copies the UI into par. A voltage that does not parse keeps its old value, and the
+        /// other fields are still copied.
         /// </summary>
         public void GetParameter(bool SaveReq, ref SGlobalVariable.tSimpleFcParameter par, ref SGlobalVariable.tSimpleFcParameter pCom)
         {
             try
             {
                 // "10.5v" becomes 105; the double-to-byte cast truncates toward zero.
-                par.ParVar.AlarmVoltage = (byte)(Convert.ToDouble(getstrpar(tb_alarm_voltage1.Text, "v")) * 10.0f);
-                par.ParVar.LandVoltage = (byte)(Convert.ToDouble(getstrpar(tb_alarm_voltage2.Text, "v")) * 10.0f);
+                double v;
+                if (double.TryParse(getstrpar(tb_alarm_voltage1.Text, "v"), out v)) par.ParVar.AlarmVoltage = (byte)(v * 10.0f);
+                if (double.TryParse(getstrpar(tb_alarm_voltage2.Text, "v"), out v)) par.ParVar.LandVoltage = (byte)(v * 10.0f);
 
                 // Reverses the ×5 scaling, e.g. a slider value of 1000 is stored as 200.
                 par.ParVar.Limit_Distance = (byte)(S_ALM_Distance.Value / 5.0f);

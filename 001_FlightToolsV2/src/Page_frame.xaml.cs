@@ -55,14 +55,14 @@ namespace FlightTools_V2
 
 
         /// <summary>
-        /// No-op while a save is pending. FrameNum indexes glist directly, so a value of 8 or more
-        /// from the controller throws.
+        /// No-op while a save is pending. A FrameNum of 8 or more from the controller names no tile
+        /// and is passed over, so the last frame shown stays selected.
         /// </summary>
         public void ShowParameter(bool SaveReq, ref SGlobalVariable.tSimpleFcParameter par, ref SGlobalVariable.tSimpleFcParameter pCom)
         {
             if (SaveReq) return;
             s_is.Value = par.ParVar.MotorBias;
-            framenum = par.ParVar.FrameNum;
+            if (par.ParVar.FrameNum < glist.Length) framenum = par.ParVar.FrameNum;
             Grid pgrid = glist[framenum];
             Grid.SetRow(Grid_SelBoard_red, Grid.GetRow((UIElement)pgrid));
             Grid.SetColumn(Grid_SelBoard_red, Grid.GetColumn((UIElement)pgrid));
