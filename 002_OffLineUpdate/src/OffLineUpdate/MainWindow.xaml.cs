@@ -162,8 +162,8 @@ namespace OffLineUpdate
 
             do
 			{
-                SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref buf,SGlobalVariable.CI_UpdataMC, buf.Length);
                 SGlobalVariable.mUsbCommunication.UpdateRecData = null;
+                SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref buf,SGlobalVariable.CI_UpdataMC, buf.Length);
 			    for (i = 0; i < 10; i++)
 			    {
                     if (SGlobalVariable.mUsbCommunication.UpdateRecData != null)
@@ -186,7 +186,7 @@ namespace OffLineUpdate
 					return false;
             } while (((retry < maxRetry) && (CompareOK == false)));
 
-            if (retry == maxRetry)//如果重试次数超过最大，则退出过程
+            if ((retry == maxRetry) && (CompareOK == false))//如果重试次数超过最大，则退出过程
                 System.Windows.MessageBox.Show(this.FindResource("ContentUpdateErr") as string, "Firmware", MessageBoxButton.OK, MessageBoxImage.Error); 
             return CompareOK;
 		}
@@ -207,6 +207,7 @@ namespace OffLineUpdate
             byte[] fwdata_byt;
 
             StopUpgrade = false;
+            IsUpdateErr = true; // 整个更新完成后才清除
             string strTemp = "";
         
             try
@@ -290,6 +291,7 @@ namespace OffLineUpdate
             fileStream_bf[1] = 0xff;
             fileStream_bf[2] = 0xff;
             fileStream_bf[3] = 0xff;
+            IsUpdateErr = false;
         }
 
         // 1. read firmware bin data;
