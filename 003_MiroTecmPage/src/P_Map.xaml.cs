@@ -44,6 +44,7 @@ namespace MiroTec.mPage
         byte NavCmd = 0;
         UsartComm mUsartComm;
         byte ComLastCmd;
+        bool NavAckRec = false;
         byte[] ComRecData;
         byte ComLastRecDataLen;
         BackgroundWorker bw_SendNavPoint;
@@ -191,13 +192,14 @@ namespace MiroTec.mPage
             {
                 // Cleared before each send so that an acknowledgement from an earlier packet is
                 // not taken for this one. Only timer_Tick_CheckCom sets it, on the UI thread,
-                // which is why this wait has to run on the worker thread.
-                ComLastCmd = 0;
+                // which is why this wait has to run on the worker thread; a flight-state packet
+                // after the acknowledgement leaves it set.
+                NavAckRec = false;
                 mUsartComm.SendPack(SGlobalVariable.CI_NavData, SendBuf, SendBuf.Length);
                 for (int j = 0; j < 5; j++)
                 {
                     System.Threading.Thread.Sleep(100);
-                    if (ComLastCmd == SGlobalVariable.CI_NavData)
+                    if (NavAckRec)
                     {
                         return true;
                     }
@@ -221,7 +223,7 @@ namespace MiroTec.mPage
                 mUsartComm.SendPack(SGlobalVariable.CI_NavData, buf1, buf1.Length);
                 
             }
-            if (WayPoints == null)
+            if (WayPoints == null || WayPoints.Count == 0)
                 return;
             if (NavCmd == SGlobalVariable.NavCmd_SinglePoint)
             {
@@ -258,6 +260,7 @@ namespace MiroTec.mPage
                     // Task_NavCommand from resending.
                     if (ComLastCmd == SGlobalVariable.CI_NavData)
                     {
+                        NavAckRec = true;
                         if (Rec[2] == SGlobalVariable.NavCmd_RTH)
                             Image_MouseLeftButtonDown_AddPoint(img_wp, null);
                         if (Rec[2] == SGlobalVariable.NavCmd_TakeOff)
@@ -277,7 +280,7 @@ namespace MiroTec.mPage
         }
         /// <summary>
         /// Runs every 200 ms and also straight after a point is added. It clamps the edit boxes
-        /// (hover at most 250, speed at most 12, altitude at most 999) and copies them into the
+        /// (hover at most 250, speed at most 12, altitude at most 255) and copies them into the
         /// selected marker. Text that does not parse throws, so the marker keeps its old values.
         /// </summary>
         void timer_Tick_UpdatePointAttribute(object sender, EventArgs e)
@@ -290,8 +293,8 @@ namespace MiroTec.mPage
                     PA_HTime.Text = "250";
                 if( Convert.ToDouble(PA_Speed.Text)> 12 )
                     PA_Speed.Text = "12";
-                if( Convert.ToInt32(PA_Alt.Text) > 999 )
-                    PA_Alt.Text = "999";
+                if( Convert.ToInt32(PA_Alt.Text) > 255 )
+                    PA_Alt.Text = "255";
 
                 ((CustomMarkerRed)Marker_Edit.Shape).Altitude = (float)Convert.ToDouble(PA_Alt.Text);
                 ((CustomMarkerRed)Marker_Edit.Shape).FlySpeed = (float)Convert.ToDouble(PA_Speed.Text);
@@ -673,7 +676,7 @@ namespace MiroTec.mPage
         void MapDoubleClick(object sender, MouseButtonEventArgs e)
         {
             Point mPointF = Mouse.GetPosition(MainMap);
-            if (NavCmd == SGlobalVariable.NavCmd_SinglePoint)
+            if (NavCmd == SGlobalVariable.NavCmd_SinglePoint && WayPoints.Count > 0)
             {
                 if (!DistanceLimitCheck(MainMap.FromLocalToLatLng((int)mPointF.X, (int)mPointF.Y)))
                     WayPoints[0].Position = MainMap.FromLocalToLatLng((int)mPointF.X, (int)mPointF.Y);
@@ -779,8 +782,11 @@ namespace MiroTec.mPage
 
             if (Math.Abs(ll) > 5)
             {
-                // The corner becomes a waypoint and the next segment starts from it.
+                // The corner becomes a waypoint and the next segment starts from it; a corner
+                // beyond the distance limit ends the drawing instead.
                 AddPoint(DrawPathPint[2]);
+                if (DrawPathPint == null)
+                    return;
                 DrawPathPint[0] = DrawPathPint[2];
                 PointFillCnt = 1;
             }
