@@ -207,7 +207,6 @@ namespace OffLineUpdate
             byte[] fwdata_byt;
 
             StopUpgrade = false;
-            IsUpdateErr = true; // 整个更新完成后才清除
             string strTemp = "";
         
             try
@@ -302,7 +301,7 @@ namespace OffLineUpdate
             try
             {
                 byte[] fwdata_byt = File.ReadAllBytes(FwFilePatch);
-                IsUpdateErr = false;
+                IsUpdateErr = true; // UpdateFw_HID 整个更新完成后才清除
                 UpdateFw_HID(fwdata_byt);//判断配置文件，通过HID升级静态库
             }
             catch (Exception ex)
