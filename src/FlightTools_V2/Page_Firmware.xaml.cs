@@ -60,7 +60,6 @@ namespace FlightTools_V2
         {
             try
             {
-                String language = CultureInfo.InstalledUICulture.Name;
                 this.tb_fw_web.Text = Fw_Web_Des_en;
             }
             catch (Exception error)
@@ -110,7 +109,7 @@ namespace FlightTools_V2
                 {
                     buffer.Write(data, 0, len);
                     k += len;
-                    p = ((double)k / (double)Math.Max(k, rp.ContentLength)) * 100.0;
+                    p = ((double)k / Math.Max(k, rp.ContentLength)) * 100.0;
                     p = p / 10;
                     bw_UpdateFirmware.ReportProgress((int)p);
                 }
@@ -135,18 +134,15 @@ namespace FlightTools_V2
 
         public void ShowParameter(bool SaveReq, ref SGlobalVariable.tSimpleFcParameter par, ref SGlobalVariable.tSimpleFcParameter pCom)
         {
-            Byte hw_t = par.Ver_hw;
-            Byte mid_t = par.Ver_mid;
-
             this.L_FW.Content = par.Ver_fw.ToString() + "." + par.BuildTime.ToString();
-            this.l_HW.Content = (hw_t).ToString() + "." + (mid_t).ToString();
+            this.l_HW.Content = par.Ver_hw.ToString() + "." + par.Ver_mid.ToString();
             this.L_FT.Content = (par.FlyTime / 60).ToString("F1") + "min";
 
             string tp_DevStr = System.Text.Encoding.Default.GetString(par.ProductName, 0, par.ProductName.Length);
             int tp_end = tp_DevStr.IndexOf('\0');
             if (tp_end >= 0) tp_DevStr = tp_DevStr.Remove(tp_end);
             this.L_DEV_Name.Content = tp_DevStr + "," + par.DevId.ToString();
-            this.Dev_NameString = tp_DevStr + "_" + (hw_t).ToString() + "_" + (mid_t).ToString();
+            this.Dev_NameString = tp_DevStr + "_" + par.Ver_hw.ToString() + "_" + par.Ver_mid.ToString();
 
             this.L_OSD.Content = pCom.OsdVer.ToString();
             if ((pCom.OsdUpdatePre & 0x80) == 0x80) this.L_OSD.Content += "----------update:" + (pCom.OsdUpdatePre & 0x7F).ToString();

@@ -92,8 +92,8 @@ namespace FlightTools_V2
             if (SaveReq == false)
             {
                 // Voltages are stored in tenths of a volt, e.g. 105 shows as "10.5v".
-                tb_alarm_voltage1.Text = ((float)par.ParVar.AlarmVoltage / 10.0f).ToString("F1") + "v";
-                tb_alarm_voltage2.Text = ((float)par.ParVar.LandVoltage / 10.0f).ToString("F1") + "v";
+                tb_alarm_voltage1.Text = (par.ParVar.AlarmVoltage / 10.0f).ToString("F1") + "v";
+                tb_alarm_voltage2.Text = (par.ParVar.LandVoltage / 10.0f).ToString("F1") + "v";
 
                 S_ALM_Height.Value = par.ParVar.Limit_Height;
                 // Distance is stored in 5-unit steps, so a byte of 255 becomes 1275, the slider
@@ -115,7 +115,7 @@ namespace FlightTools_V2
 
             l_Mode.Content = ModeMapNameList[GetModeIndex(pCom.WorkMode)];
 
-            tb_voltage.Text = ((float)pCom.BatteryVoltage / 10.0f).ToString("F1") + "v";
+            tb_voltage.Text = (pCom.BatteryVoltage / 10.0f).ToString("F1") + "v";
         }
 
         /// <summary>

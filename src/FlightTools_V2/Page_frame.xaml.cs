@@ -48,8 +48,8 @@ namespace FlightTools_V2
             // index (f3 gives 2).
             framenum = (byte)(Convert.ToInt32(pgrid.Name.Substring(1)) - 1);
             pgrid = glist[framenum];
-            Grid.SetRow(Grid_SelBoard_red, Grid.GetRow((UIElement)pgrid));
-            Grid.SetColumn(Grid_SelBoard_red, Grid.GetColumn((UIElement)pgrid));
+            Grid.SetRow(Grid_SelBoard_red, Grid.GetRow(pgrid));
+            Grid.SetColumn(Grid_SelBoard_red, Grid.GetColumn(pgrid));
         }
 
 
@@ -64,8 +64,8 @@ namespace FlightTools_V2
             s_is.Value = par.ParVar.MotorBias;
             if (par.ParVar.FrameNum < glist.Length) framenum = par.ParVar.FrameNum;
             Grid pgrid = glist[framenum];
-            Grid.SetRow(Grid_SelBoard_red, Grid.GetRow((UIElement)pgrid));
-            Grid.SetColumn(Grid_SelBoard_red, Grid.GetColumn((UIElement)pgrid));
+            Grid.SetRow(Grid_SelBoard_red, Grid.GetRow(pgrid));
+            Grid.SetColumn(Grid_SelBoard_red, Grid.GetColumn(pgrid));
         }
 
 
@@ -85,7 +85,7 @@ namespace FlightTools_V2
                 { -100, -100, 100, 100, 100, 100, -100, -100, -100, -100, -100, -100, 100, 100, 100, 100, 100, -100, 100, -100, 100, -100, 100, -100, 100, 100, 100, 100, 100, 100, 100, 100 }
             };
 
-            par.ParVar.MotorBias = ((byte)(s_is.Value));
+            par.ParVar.MotorBias = (byte)s_is.Value;
             par.ParVar.FrameNum = framenum;
             for (int i = 0; i < 32; i++)
                 par.ParVar.MotorMixMap[i] = MotorRunTestSpeedTable[framenum, i];

@@ -194,7 +194,7 @@ namespace FlightTools_V2
             // Byte 0 = 0 marks a read; byte 2 carries the motor test request, with 100 meaning no
             // test.
             byte[] buf = { 0, SGlobalVariable.ToolsVersion, TestMotorNum };
-            ((HidUsbCommunication)SGlobalVariable.mUsbCommunication).SenderPackToUsart(ref buf, SGlobalVariable.CI_SimplePram1, 3);
+            SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref buf, SGlobalVariable.CI_SimplePram1, 3);
         }
 
         public void WriteParameter()
@@ -208,7 +208,7 @@ namespace FlightTools_V2
             buf[1] = SGlobalVariable.ToolsVersion;
             Array.Copy(data, 0, buf, 2, data.Length);
             
-                ((HidUsbCommunication)SGlobalVariable.mUsbCommunication).SenderPackToUsart(ref buf, SGlobalVariable.CI_SimplePram1, buf.Length);
+            SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref buf, SGlobalVariable.CI_SimplePram1, buf.Length);
             
         }
 

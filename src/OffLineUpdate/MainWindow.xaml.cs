@@ -207,7 +207,6 @@ namespace OffLineUpdate
             byte[] fwdata_byt;
 
             StopUpgrade = false;
-            string strTemp = "";
         
             try
             {
@@ -231,7 +230,7 @@ namespace OffLineUpdate
                     Marshal.Copy(ParData, 0, pt, SGlobalVariable.SysEEPRom.Length * 4);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 System.Windows.MessageBox.Show(this.FindResource("ContentUpdateErr") as string, "Firmware", MessageBoxButton.OK, MessageBoxImage.Error); 
                 return;
@@ -250,16 +249,15 @@ namespace OffLineUpdate
             while ((i < fwdata_bytTemp.Length) && (StopUpgrade == false))
             {
                 int Len = fwdata_bytTemp.Length - i;
-                if (Len > (int)frm_adj)
-                    Len = (int)frm_adj;
+                if (Len > frm_adj)
+                    Len = frm_adj;
                 if (MCUpgrade_SendData(ref fwdata_bytTemp, i, i, Len, ref fileStream_receiver) == false)
                     return;
   
                 Array.Copy(fileStream_receiver,0, fileStream_bf, i, Len);
                 i = i + Len;
-                double progress = ((double)i / (double)fwdata_bytTemp.Length);
+                double progress = ((double)i / fwdata_bytTemp.Length);
                 progress = progress * 100.0;
-                strTemp = progress.ToString("f1") + "%";
                 bw_MCUpgrade.ReportProgress((int)progress);
             }
 
@@ -304,7 +302,7 @@ namespace OffLineUpdate
                 IsUpdateErr = true; // UpdateFw_HID 整个更新完成后才清除
                 UpdateFw_HID(fwdata_byt);//判断配置文件，通过HID升级静态库
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 IsUpdateErr = true;
             }
@@ -312,7 +310,7 @@ namespace OffLineUpdate
         void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             PB_UpdateFw.Visibility = System.Windows.Visibility.Visible;
-            PB_UpdateFw.Value = (double)e.ProgressPercentage;
+            PB_UpdateFw.Value = e.ProgressPercentage;
         }
         void bw_MCUpgrade_Completed(object sender, RunWorkerCompletedEventArgs e)
         {

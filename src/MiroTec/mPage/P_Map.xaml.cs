@@ -164,7 +164,7 @@ namespace MiroTec.mPage
                 // sent.
                 if (!SendPointData(ref buf, true))
                     return ;
-                bw_SendNavPoint.ReportProgress((int)(((double)indx / (double)WayPoints.Count) * 100));
+                bw_SendNavPoint.ReportProgress((int)(((double)indx / WayPoints.Count) * 100));
             }
             // The end packet reuses the last batch buffer with the count set to 0 and the index
             // set to the total number of points, so the receiver can tell that the route is
@@ -252,7 +252,7 @@ namespace MiroTec.mPage
                     if (ComLastCmd == 1)
                     {
                         SGlobalVariable.FlyStateData = (SGlobalVariable.tFlyStateData)FlightTools_V2.ParameterLogic.BytesToStruts(Rec, 0, SGlobalVariable.FlyStateData.GetType());
-                        ShowFlyData((SGlobalVariable.tFlyStateData)SGlobalVariable.FlyStateData);
+                        ShowFlyData(SGlobalVariable.FlyStateData);
                         Task_NavCommand();
                     }
                     // An echo of RTH, take-off or land means the craft accepted it, so the screen
@@ -338,8 +338,8 @@ namespace MiroTec.mPage
             L_Altitude.Content = (fsd.Alttiude/10.0).ToString("F1");
             L_Volatge.Content = (fsd.Volatge/10.00).ToString("F1");
             L_GpsNum.Content = (fsd.SatelliteNum).ToString();
-            currentMarker.Position = new PointLatLng((double)fsd.Lat / 10000000.00, (double)fsd.Lon / 10000000.00);
-            HomeMarker.Position = new PointLatLng((double)fsd.hLat / 10000000.00, (double)fsd.hLng / 10000000.00);
+            currentMarker.Position = new PointLatLng(fsd.Lat / 10000000.00, fsd.Lon / 10000000.00);
+            HomeMarker.Position = new PointLatLng(fsd.hLat / 10000000.00, fsd.hLng / 10000000.00);
             ((CustomMarkerHome)HomeMarker.Shape).Title =  fsd.HomeDest.ToString();
 
             // fsd is a copy, so this scaling leaves mFlyStateData holding the raw yaw.
@@ -392,7 +392,7 @@ namespace MiroTec.mPage
             {
                 // A DNS lookup is used as a connectivity probe. If it fails, tiles come from the
                 // local cache only.
-                System.Net.IPHostEntry e = System.Net.Dns.GetHostEntry("www.bing.com");
+                System.Net.Dns.GetHostEntry("www.bing.com");
                 MainMap.Manager.Mode = GMap.NET.AccessMode.ServerAndCache;
             }
             catch
@@ -435,17 +435,17 @@ namespace MiroTec.mPage
       
         void Grid_MouseDown_RightSide(object sender, MouseButtonEventArgs e)
         {
-            if (((Grid)sender).Name.ToString() == "Task_RightSide_GO")
+            if (((Grid)sender).Name == "Task_RightSide_GO")
             {
                 MainMap.Position = currentMarker.Position;
                 HomeMarker.Position = currentMarker.Position;
             }
-            if (((Grid)sender).Name.ToString() == "Task_RightSide_In")
+            if (((Grid)sender).Name == "Task_RightSide_In")
             {
                 if (MainMap.Zoom < MainMap.MaxZoom)
                     MainMap.Zoom = MainMap.Zoom + 1;
             }
-            if (((Grid)sender).Name.ToString() == "Task_RightSide_Out")
+            if (((Grid)sender).Name == "Task_RightSide_Out")
             {
                 if (MainMap.Zoom > MainMap.MinZoom)
                     MainMap.Zoom = MainMap.Zoom - 1;
@@ -639,7 +639,7 @@ namespace MiroTec.mPage
         {
             // Touch input also raises promoted mouse events. Those are skipped here so that a tap
             // is handled once, by Image_Nav_TouchDown.
-            if( (object)e.StylusDevice!=null)
+            if( e.StylusDevice!=null)
                 return;
             // The command number is taken from the image name: "img_nav_3" gives 3.
             int i = Convert.ToInt32(((Image)sender).Name.Substring(8));
@@ -936,7 +936,7 @@ namespace MiroTec.mPage
                 return;
             Grid pp = (Grid)sender;
 
-            Point mPointF = Mouse.GetPosition((IInputElement)this);
+            Point mPointF = Mouse.GetPosition(this);
 
             pp.Margin = new Thickness(mPointF.X - pa_plane_inloc.X, mPointF.Y - pa_plane_inloc.Y, 0, 0);
 
