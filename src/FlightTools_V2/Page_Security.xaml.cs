@@ -49,13 +49,13 @@ namespace FlightTools_V2
                 cb_ModeMap = new ComboBox[] { cb_CH5_A, cb_CH5_B, cb_CH5_C, cb_CH6_B, cb_CH6_C };
                 // Default selections per selector, e.g. CH5_A starts at index 1 ("Balance") and
                 // CH6_C at index 7 ("GoHome").
-                int[] modeMapling = new int[] { 1, 2, 3, 6, 7 };
+                int[] modeMapDefault = new int[] { 1, 2, 3, 6, 7 };
 
                 for (int MapID = 0; MapID < cb_ModeMap.Length; MapID++)
                 {
                     for (int num = 0; num < ModeMapNameList.Length; num++)
                         cb_ModeMap[MapID].Items.Add(ModeMapNameList[num]);
-                    cb_ModeMap[MapID].SelectedIndex = modeMapling[MapID];
+                    cb_ModeMap[MapID].SelectedIndex = modeMapDefault[MapID];
                     cb_ModeMap[MapID].HorizontalAlignment = HorizontalAlignment.Center;
                     cb_ModeMap[MapID].VerticalAlignment = VerticalAlignment.Center;
                     cb_ModeMap[MapID].Background = null;

@@ -90,12 +90,12 @@ namespace FlightTools_V2
         /// </summary>
         public Boolean CompareData()
         {
-            byte[] b0 = StrutsToBytes(com_Parameter.ParVar, com_Parameter.ParVar.GetType());
-            byte[] tmp = StrutsToBytes(tmp_Parameter.ParVar, tmp_Parameter.ParVar.GetType());
+            byte[] comBytes = StrutsToBytes(com_Parameter.ParVar, com_Parameter.ParVar.GetType());
+            byte[] tmpBytes = StrutsToBytes(tmp_Parameter.ParVar, tmp_Parameter.ParVar.GetType());
             ReqSave = false;
-            for (int i = 0; i < tmp.Length; i++)
+            for (int i = 0; i < tmpBytes.Length; i++)
             {
-                if (tmp[i] != b0[i])
+                if (tmpBytes[i] != comBytes[i])
                 {
                     ReqSave = true;
                     return true;
@@ -167,9 +167,9 @@ namespace FlightTools_V2
                     {
                         // Bit 0x80 flags the compass and bit 0x40 flags the sensors; when both are
                         // set, the sensor message wins because it is written second.
-                        int f2 = com_Parameter.State2;
-                        if ((f2 & 0x80) > 0) L_State_MsgOut.Content = DateTime.Now.ToLongTimeString() + " " + Application.Current.Resources.MergedDictionaries[0]["LS_MagneticErr"].ToString();// "罗盘数据异常";
-                        if ((f2 & 0x40) > 0) L_State_MsgOut.Content = DateTime.Now.ToLongTimeString() + " " + Application.Current.Resources.MergedDictionaries[0]["LS_SensorErr"].ToString();// "传感器数据异常";
+                        int state2 = com_Parameter.State2;
+                        if ((state2 & 0x80) > 0) L_State_MsgOut.Content = DateTime.Now.ToLongTimeString() + " " + Application.Current.Resources.MergedDictionaries[0]["LS_MagneticErr"].ToString();// "罗盘数据异常";
+                        if ((state2 & 0x40) > 0) L_State_MsgOut.Content = DateTime.Now.ToLongTimeString() + " " + Application.Current.Resources.MergedDictionaries[0]["LS_SensorErr"].ToString();// "传感器数据异常";
                     }                 
                 }
                 else 

@@ -762,25 +762,25 @@ namespace MiroTec.mPage
 
             double lx = DrawPathPint[0].X - DrawPathPint[1].X;
             double ly = DrawPathPint[0].Y - DrawPathPint[1].Y;
-            double ll1 = Math.Atan2(lx, ly) * 180 / Math.PI;
+            double heading1 = Math.Atan2(lx, ly) * 180 / Math.PI;
 
 
 
             lx = DrawPathPint[1].X - DrawPathPint[2].X;
             ly = DrawPathPint[1].Y - DrawPathPint[2].Y;
-            double ll2 = Math.Atan2(lx, ly) * 180 / Math.PI;
+            double heading2 = Math.Atan2(lx, ly) * 180 / Math.PI;
 
 
             // The heading difference is wrapped into -180..180 so that a turn across the +/-180
             // line is measured correctly. Example: 170 - (-175) = 345 becomes -15.
-            double ll = ll1 - ll2;
-            while (ll > 180)
-                ll -= 360;
-            while (ll < -180)
-                ll += 360;
+            double turn = heading1 - heading2;
+            while (turn > 180)
+                turn -= 360;
+            while (turn < -180)
+                turn += 360;
 
 
-            if (Math.Abs(ll) > 5)
+            if (Math.Abs(turn) > 5)
             {
                 // The corner becomes a waypoint and the next segment starts from it; a corner
                 // beyond the distance limit ends the drawing instead.
