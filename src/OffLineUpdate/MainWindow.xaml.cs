@@ -158,8 +158,6 @@ namespace OffLineUpdate
 			Boolean CompareOK = false;
 			int maxRetry = 30;
           
-            SGlobalVariable.mUsbCommunication.UpdateRecData = null;
-
             do
 			{
                 SGlobalVariable.mUsbCommunication.UpdateRecData = null;
