@@ -26,7 +26,6 @@ namespace UsbLibrary
     public class UsbHidPort
     {
         private HidStream mStream;
-        private bool IsWatching = false;
 
         public event DataRecievedEventHandler OnDataRecieved;
         /// <summary>Raised when any device is plugged in or pulled out.</summary>
@@ -39,8 +38,6 @@ namespace UsbLibrary
 
         public void WatchDevices()
         {
-            if (IsWatching) return;
-            IsWatching = true;
             DeviceList.Local.Changed += (s, e) => { if (OnDeviceChanged != null) OnDeviceChanged(this, EventArgs.Empty); };
         }
 
